@@ -68,7 +68,7 @@ namespace Crud_aplication___interviu.Controllers
                 }
 
             }
-            string clearbitUrl = "https://person.clearbit.com/v2/combined/find?email=" + email;
+            string clearbitUrl = ConfigurationManager.AppSettings["ClearbitUrl"] + email;
 
             var credentials = new NetworkCredential("YOUR_CLEARBIT_API_KEY", "");
             var credentialCache = new CredentialCache();
@@ -78,6 +78,7 @@ namespace Crud_aplication___interviu.Controllers
             request.Credentials = credentialCache;
 
             WebResponse resp = request.GetResponse();
+            resp.Close();
 
             try
             {

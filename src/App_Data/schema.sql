@@ -1,0 +1,9 @@
+CREATE TABLE CRUD_TABLE (
+    ID INT IDENTITY(1,1) PRIMARY KEY,
+    FirstName NVARCHAR(MAX),
+    LastName NVARCHAR(MAX),
+    Email NVARCHAR(MAX),
+    PhoneNum NVARCHAR(MAX),
+    Domain NVARCHAR(MAX),
+    Notes NVARCHAR(MAX)
+);

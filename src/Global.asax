@@ -1,0 +1,1 @@
+<%@ Application Inherits="Crud_aplication___interviu.MvcApplication" Language="C#" %>
