@@ -33,15 +33,16 @@ def test_error_page():
 
 def test_insert_stores_fields_and_looks_up_email():
     answer = call('InsertFields', fName='Ann', lName='Lee', email='ann@x.org', phoneNum='5', domain='d', notes='n')
-    assert answer['Data']['ResponseUri'].endswith('?email=ann@x.org')
+    assert json.loads(answer['Data'])['person']['email'] == 'ann@x.org'
     i = add(fName='Bo', lName='Lee', email='bo@x.org', phoneNum='5', domain='d', notes='n')
     assert call('EditData?ID=%d' % (i - 1))['Data'] == ['Ann', 'Lee', 'ann@x.org', '5', 'd', 'n', str(i - 1)]
     assert call('EditData?ID=%d' % add())['Data'][:6] == [''] * 6
+    assert call('InsertFields', email='nobody') == 'failure'
 
 
 def test_three_adds_in_a_row_answer_at_once():
     for i in range(3):
-        assert call('InsertFields', timeout=10, email='p@x.org')['Data']['StatusCode'] == 200
+        assert 'p@x.org' in call('InsertFields', timeout=10, email='p@x.org')['Data']
 
 
 def test_list_encodes_cells_and_links_each_row():

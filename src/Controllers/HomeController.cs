@@ -77,12 +77,12 @@ namespace Crud_aplication___interviu.Controllers
             WebRequest request = WebRequest.Create(clearbitUrl);
             request.Credentials = credentialCache;
 
-            WebResponse resp = request.GetResponse();
-            resp.Close();
-
             try
             {
-                return Json(new { Data = resp }, JsonRequestBehavior.AllowGet);
+                using (WebResponse resp = request.GetResponse())
+                {
+                    return Json(new { Data = new System.IO.StreamReader(resp.GetResponseStream()).ReadToEnd() }, JsonRequestBehavior.AllowGet);
+                }
             }
             catch (Exception)
             {
@@ -137,13 +137,15 @@ namespace Crud_aplication___interviu.Controllers
         {
             try
             {
-                SqlConnection con = new SqlConnection(ConnectionString);
-                con.Open();
-                SqlCommand cmd = new SqlCommand("DELETE FROM CRUD_TABLE WHERE ID = @ID", con);
-                cmd.Parameters.AddWithValue("@ID", ID ?? "");
-                cmd.ExecuteNonQuery();
-                con.Close();
-                return Json("success", JsonRequestBehavior.AllowGet);
+                using (SqlConnection con = new SqlConnection(ConnectionString))
+                {
+                    con.Open();
+                    SqlCommand cmd = new SqlCommand("DELETE FROM CRUD_TABLE WHERE ID = @ID", con);
+                    cmd.Parameters.AddWithValue("@ID", ID ?? "");
+                    cmd.ExecuteNonQuery();
+                    con.Close();
+                    return Json("success", JsonRequestBehavior.AllowGet);
+                }
             }
             catch (Exception)
             {
@@ -156,26 +158,28 @@ namespace Crud_aplication___interviu.Controllers
             try
             {
                 string[] dataValue;
-                SqlConnection con = new SqlConnection(ConnectionString);
-                con.Open();
-                SqlCommand cmd = new SqlCommand("SELECT FirstName,LastName,Email,PhoneNum,Domain,Notes,ID FROM CRUD_TABLE WHERE ID = @ID", con);
-                cmd.Parameters.AddWithValue("@ID", ID ?? "");
-                DataTable dt = new DataTable();
-                SqlDataAdapter da = new SqlDataAdapter(cmd);
-                da.Fill(dt);
-
-                dataValue = new string[dt.Columns.Count];
-                if (dt.Rows.Count > 0)
+                using (SqlConnection con = new SqlConnection(ConnectionString))
                 {
-                    for (int i = 0; i < dt.Columns.Count; i++)
+                    con.Open();
+                    SqlCommand cmd = new SqlCommand("SELECT FirstName,LastName,Email,PhoneNum,Domain,Notes,ID FROM CRUD_TABLE WHERE ID = @ID", con);
+                    cmd.Parameters.AddWithValue("@ID", ID ?? "");
+                    DataTable dt = new DataTable();
+                    SqlDataAdapter da = new SqlDataAdapter(cmd);
+                    da.Fill(dt);
+
+                    dataValue = new string[dt.Columns.Count];
+                    if (dt.Rows.Count > 0)
                     {
-                        dataValue[i] = dt.Rows[0].ItemArray[i].ToString();
+                        for (int i = 0; i < dt.Columns.Count; i++)
+                        {
+                            dataValue[i] = dt.Rows[0].ItemArray[i].ToString();
+                        }
+
                     }
 
+                    con.Close();
+                    return Json(new { Data = dataValue }, JsonRequestBehavior.AllowGet);
                 }
-
-                con.Close();
-                return Json(new { Data = dataValue }, JsonRequestBehavior.AllowGet);
             }
             catch (Exception)
             {
@@ -186,19 +190,21 @@ namespace Crud_aplication___interviu.Controllers
         {
             try
             {
-                SqlConnection con = new SqlConnection(ConnectionString);
-                con.Open();
-                SqlCommand cmd = new SqlCommand("UPDATE CRUD_TABLE SET FirstName = @FirstName,LastName = @LastName, Email = @Email,PhoneNum = @PhoneNum,Domain = @Domain,Notes = @Notes WHERE ID = @ID", con);
-                cmd.Parameters.AddWithValue("@FirstName", fNameEdit ?? "");
-                cmd.Parameters.AddWithValue("@LastName", lNameEdit ?? "");
-                cmd.Parameters.AddWithValue("@Email", emailEdit ?? "");
-                cmd.Parameters.AddWithValue("@PhoneNum", phoneNumEdit ?? "");
-                cmd.Parameters.AddWithValue("@Domain", domainEdit ?? "");
-                cmd.Parameters.AddWithValue("@Notes", notesEdit ?? "");
-                cmd.Parameters.AddWithValue("@ID", id);
-                cmd.ExecuteNonQuery();
-                con.Close();
-                return Json("success", JsonRequestBehavior.AllowGet);
+                using (SqlConnection con = new SqlConnection(ConnectionString))
+                {
+                    con.Open();
+                    SqlCommand cmd = new SqlCommand("UPDATE CRUD_TABLE SET FirstName = @FirstName,LastName = @LastName, Email = @Email,PhoneNum = @PhoneNum,Domain = @Domain,Notes = @Notes WHERE ID = @ID", con);
+                    cmd.Parameters.AddWithValue("@FirstName", fNameEdit ?? "");
+                    cmd.Parameters.AddWithValue("@LastName", lNameEdit ?? "");
+                    cmd.Parameters.AddWithValue("@Email", emailEdit ?? "");
+                    cmd.Parameters.AddWithValue("@PhoneNum", phoneNumEdit ?? "");
+                    cmd.Parameters.AddWithValue("@Domain", domainEdit ?? "");
+                    cmd.Parameters.AddWithValue("@Notes", notesEdit ?? "");
+                    cmd.Parameters.AddWithValue("@ID", id);
+                    cmd.ExecuteNonQuery();
+                    con.Close();
+                    return Json("success", JsonRequestBehavior.AllowGet);
+                }
             }
             catch (Exception)
             {
